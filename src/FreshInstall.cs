@@ -1,0 +1,7 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+
+internal class InventoryFile {
+    public string Name, Hash;
+    public long Size;
+}
