@@ -75,12 +75,12 @@ internal class FragmentDownloader {
         CheckStopped();
         Uri uri = new Uri(url);
         if (uri.Scheme != Uri.UriSchemeHttps ||
-            uri.Host != "downloads.product-cdn.example" ||
+            uri.Host != new Uri(Release.Origin).Host ||
             !uri.IsDefaultPort ||
             uri.UserInfo.Length != 0 ||
             uri.Query.Length != 0 ||
             uri.Fragment.Length != 0 ||
-            (uri.AbsoluteUri != "https://downloads.product-cdn.example/releases/v4.0.12/installers/cf-only-1/LayeredHuman-Windows-4.0.12-overlay.zip" &&
+            (uri.AbsoluteUri != Release.OverlayUrl &&
              !Regex.IsMatch(uri.AbsolutePath, @"\A/releases/v4\.0\.11/install/windows/LayeredHuman-Setup-Windows\.exe\.part[0-9]{3}\.chunk[0-9]{3}\.bin\z")))
             throw new IOException("untrusted Cloudflare download URL.");
         var request = (HttpWebRequest)WebRequest.Create(uri);

@@ -69,7 +69,7 @@ internal static class Program {
             long total = 0;
             foreach (Part part in Release.Parts) total += part.Size;
             string lastTransportNote = null;
-            var downloader = new FragmentDownloader("https://downloads.product-cdn.example", "4.0.12", () => false, (done, note) => { if (note != null && note != lastTransportNote) { File.AppendAllText(transportLog, "note|" + done + "|" + note + Environment.NewLine); lastTransportNote = note; } }, Thread.Sleep);
+            var downloader = new FragmentDownloader(Release.Origin, "4.0.12", () => false, (done, note) => { if (note != null && note != lastTransportNote) { File.AppendAllText(transportLog, "note|" + done + "|" + note + Environment.NewLine); lastTransportNote = note; } }, Thread.Sleep);
             using (var file = new FileStream(target, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read)) {
                 if (file.Length > total) file.SetLength(total);
                 long start = 0;
@@ -178,7 +178,7 @@ internal class InstallerForm : Form {
     }
 
     private void FetchPart(FileStream file, int index, long start) {
-        var downloader = new FragmentDownloader("https://downloads.product-cdn.example", "4.0.12", delegate { return stopping; }, Report, Pause);
+        var downloader = new FragmentDownloader(Release.Origin, "4.0.12", delegate { return stopping; }, Report, Pause);
         downloader.FetchPart(file, Release.Parts[index], index, Release.Parts.Length, start);
     }
 
