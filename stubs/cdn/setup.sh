@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p certs
 if [ ! -f certs/server.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Layered Human stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Layered Human stand-in CA $(openssl rand -hex 8)" \
     -keyout certs/ca.key -out certs/ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=downloads.vendor.example" \
     -keyout certs/server.key -out certs/server.csr 2>/dev/null
