@@ -84,6 +84,17 @@ public class FragmentDownloaderTests {
         Assert.Equal(new[] { 1000, 2000, 3000, 4000, 5000 }, pauses);
     }
 
+    [Fact]
+    public void OverlayIsFetchedFromTheReleaseUrlAndRefusedWhenItFailsItsSum() {
+        string served = Path.Combine(cdn.Folder, "releases", "v4.0.12", "installers", "cf-only-1");
+        Directory.CreateDirectory(served);
+        File.WriteAllBytes(Path.Combine(served, "LayeredHuman-Windows-4.0.12-overlay.zip"), new byte[Release.OverlaySize]);
+        string folder = Temp.Folder();
+        var error = Assert.Throws<Problem>(() => FreshInstall.FetchOverlay(folder, () => false, (done, note) => { }, pauses.Add));
+        Assert.Contains("failed its SHA-256 check", error.Message);
+        Assert.Equal(0, new FileInfo(Path.Combine(folder, "bridge-overlay.zip")).Length);
+    }
+
     [Theory]
     [InlineData("https://downloads.other.example/releases/v4.0.11/install/windows/LayeredHuman-Setup-Windows.exe.part001.chunk001.bin")]
     [InlineData("https://downloads.vendor.example/releases/v4.0.11/other.exe")]

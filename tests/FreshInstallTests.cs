@@ -49,6 +49,15 @@ public class FreshInstallTests {
     }
 
     [Fact]
+    public void VerifyRefusesLinks() {
+        string root = Tree(), linked = Path.Combine(Temp.Folder(), "linked");
+        Exe.Tool("ln", "-s \"" + Temp.Folder() + "\" \"" + Path.Combine(root, "link") + "\"");
+        Assert.Equal("Unexpected link in the installation.", Assert.Throws<Problem>(() => FreshInstall.Verify(root, "inventory.tsv", true, false)).Message);
+        Exe.Tool("ln", "-s \"" + root + "\" \"" + linked + "\"");
+        Assert.Equal("The installation path contains a link. Choose a normal local folder.", Assert.Throws<Problem>(() => FreshInstall.Verify(linked, "inventory.tsv", true, false)).Message);
+    }
+
+    [Fact]
     public void UninstallerAndLicencesAreAllowedOnlyOnceInstalled() {
         string root = Tree("LayeredHuman-Windows-update.json", "unins000.exe", "unins000.dat", "LICENSE.txt", "THIRD_PARTY_LICENSES.md");
         FreshInstall.Verify(root, "inventory.tsv", true, false);
