@@ -4,7 +4,7 @@
 Serves the files of the folder it is given at their relative paths over HTTPS
 on 127.0.0.1:443, with the certificate that setup.sh makes: a GET answers 200
 with the whole file, 'Range: bytes=N-' answers 206 with the rest, a missing
-file 404.  Usage: server.py FOLDER [PORT]"""
+file 404.  Usage: server.py FOLDER"""
 import http.server, os, re, ssl, sys
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -41,7 +41,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 
 def main():
-    server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 443), Handler)
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), Handler)
     server.folder = os.path.abspath(sys.argv[1])
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(os.path.join(HERE, "certs", "server.crt"), os.path.join(HERE, "certs", "server.key"))
