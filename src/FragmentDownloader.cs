@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 
 internal class FragmentDownloader {
-    private readonly string version;
+    private readonly string origin, version;
     private readonly Func<bool> stopping;
     private readonly Action<long, string> report;
     private readonly Action<int> pause;
@@ -13,7 +13,7 @@ internal class FragmentDownloader {
     internal int Timeout = 30000, ReadTimeout = 60000, MaxFailures = 5;
 
     public FragmentDownloader(string origin, string version, Func<bool> stopping, Action<long, string> report, Action<int> pause) {
-        this.version = version; this.stopping = stopping; this.report = report; this.pause = pause;
+        this.origin = origin; this.version = version; this.stopping = stopping; this.report = report; this.pause = pause;
     }
 
     public void FetchPart(FileStream file, Part part, int index, int count, long start) {
@@ -75,7 +75,7 @@ internal class FragmentDownloader {
         CheckStopped();
         Uri uri = new Uri(url);
         if (uri.Scheme != Uri.UriSchemeHttps ||
-            uri.Host != new Uri(Release.Origin).Host ||
+            uri.Host != new Uri(origin).Host ||
             !uri.IsDefaultPort ||
             uri.UserInfo.Length != 0 ||
             uri.Query.Length != 0 ||
