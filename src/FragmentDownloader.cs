@@ -137,11 +137,6 @@ internal class FragmentDownloader {
         if (stopping()) throw new OperationCanceledException();
     }
 
-    private static bool Gone(Exception error) {
-        var web = error as WebException; var r = web == null ? null : web.Response as HttpWebResponse;
-        return r != null && (r.StatusCode == HttpStatusCode.NotFound || r.StatusCode == HttpStatusCode.Gone);
-    }
-
     private static string Hex(byte[] bytes) {
         var text = new System.Text.StringBuilder(bytes.Length * 2);
         foreach (byte item in bytes) text.Append(item.ToString("x2"));

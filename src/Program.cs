@@ -317,10 +317,4 @@ internal class InstallerForm : Form {
         if (minutes < 60) return "about " + minutes + " minutes left";
         return "about " + (minutes / 60) + " h " + (minutes % 60) + " min left";
     }
-
-    private static string Hex(byte[] bytes) {
-        var text = new System.Text.StringBuilder(bytes.Length * 2);
-        foreach (byte item in bytes) text.Append(item.ToString("x2"));
-        return text.ToString();
-    }
 }
