@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -35,7 +33,7 @@ internal static class Program {
         }
 
         bool created;
-        using (var mutex = new System.Threading.Mutex(true, @"Local\AnatomyExplorer-install-download", out created)) {
+        using (var mutex = new Mutex(true, @"Local\AnatomyExplorer-install-download", out created)) {
             if (!created) {
                 if (status == null && !headless) MessageBox.Show("Layered Human is already downloading in another window.", Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 3;
