@@ -59,15 +59,15 @@ internal static class Program {
 
     private static int DownloadWithoutWindow(string root, string status) {
         try {
-            string folder = Path.Combine(root, "4.0.12");
+            string folder = Path.Combine(root, Release.Version);
             Directory.CreateDirectory(folder);
-            string target = Path.Combine(folder, "LayeredHuman-Setup-Windows.exe");
+            string target = Path.Combine(folder, Release.Setup);
             string transportLog = (status == null ? Path.Combine(root, "transport.log") : status + ".transport.log");
-            File.AppendAllText(transportLog, "run-start|4.0.12|" + DateTime.UtcNow.ToString("o") + Environment.NewLine);
+            File.AppendAllText(transportLog, "run-start|" + Release.Version + "|" + DateTime.UtcNow.ToString("o") + Environment.NewLine);
             long total = 0;
             foreach (Part part in Release.Parts) total += part.Size;
             string lastTransportNote = null;
-            var downloader = new FragmentDownloader(Release.Origin, "4.0.12", () => false, (done, note) => { if (note != null && note != lastTransportNote) { File.AppendAllText(transportLog, "note|" + done + "|" + note + Environment.NewLine); lastTransportNote = note; } }, Thread.Sleep);
+            var downloader = new FragmentDownloader(Release.Origin, Release.Version, () => false, (done, note) => { if (note != null && note != lastTransportNote) { File.AppendAllText(transportLog, "note|" + done + "|" + note + Environment.NewLine); lastTransportNote = note; } }, Thread.Sleep);
             using (var file = new FileStream(target, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read)) {
                 if (file.Length > total) file.SetLength(total);
                 long start = 0;
@@ -110,8 +110,8 @@ internal class InstallerForm : Form {
         this.root = root;
         this.statusFile = statusFile;
         this.downloadOnly = downloadOnly;
-        folder = Path.Combine(root, "4.0.12");
-        target = Path.Combine(folder, "LayeredHuman-Setup-Windows.exe");
+        folder = Path.Combine(root, Release.Version);
+        target = Path.Combine(folder, Release.Setup);
         foreach (Part part in Release.Parts) total += part.Size;
 
         using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero)) scale = graphics.DpiX / 96f;
@@ -176,7 +176,7 @@ internal class InstallerForm : Form {
     }
 
     private void FetchPart(FileStream file, int index, long start) {
-        var downloader = new FragmentDownloader(Release.Origin, "4.0.12", delegate { return stopping; }, Report, Pause);
+        var downloader = new FragmentDownloader(Release.Origin, Release.Version, delegate { return stopping; }, Report, Pause);
         downloader.FetchPart(file, Release.Parts[index], index, Release.Parts.Length, start);
     }
 
