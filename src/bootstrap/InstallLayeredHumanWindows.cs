@@ -437,32 +437,25 @@ internal static class FreshInstall
         HoldExecutables(root);
         try
         {
-            try
-            {
-                Verify(root, "base-inventory.tsv", installed, true);
-            }
-            catch (Problem)
-            {
-                // A previous Cloudflare attempt may already have applied the overlay.
-                Verify(root, "inventory.tsv", installed, true);
-            }
-            var final = Inventory("inventory.tsv");
-            var expected = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var line in Resource("delta.txt")
-                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                expected.Add("payload/" + line.TrimEnd('\r'));
-            expected.Add("metadata/LayeredHuman-Windows-update.json");
-            expected.Add("metadata/AnatomyExplorer-Windows-update.json");
-            ApplyArchive(root, overlay, final, expected);
-            Verify(root, "inventory.tsv", installed, true);
-            foreach (var name in new[] { "LayeredHuman.exe",
-                "AnatomyExplorer.exe" })
-                File.Move(Child(root, name + ".installing"), Child(root, name));
+            Verify(root, "base-inventory.tsv", installed, true);
         }
-        catch
+        catch (Problem)
         {
-            throw;
+            // A previous Cloudflare attempt may already have applied the overlay.
+            Verify(root, "inventory.tsv", installed, true);
         }
+        var final = Inventory("inventory.tsv");
+        var expected = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var line in Resource("delta.txt")
+            .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            expected.Add("payload/" + line.TrimEnd('\r'));
+        expected.Add("metadata/LayeredHuman-Windows-update.json");
+        expected.Add("metadata/AnatomyExplorer-Windows-update.json");
+        ApplyArchive(root, overlay, final, expected);
+        Verify(root, "inventory.tsv", installed, true);
+        foreach (var name in new[] { "LayeredHuman.exe",
+            "AnatomyExplorer.exe" })
+            File.Move(Child(root, name + ".installing"), Child(root, name));
     }
 
     static void HoldExecutables(string root)
