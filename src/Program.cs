@@ -62,7 +62,7 @@ internal static class Program {
             string folder = Path.Combine(root, Release.Version);
             Directory.CreateDirectory(folder);
             string target = Path.Combine(folder, Release.Setup);
-            string transportLog = (status == null ? Path.Combine(root, "transport.log") : status + ".transport.log");
+            string transportLog = status == null ? Path.Combine(root, "transport.log") : status + ".transport.log";
             File.AppendAllText(transportLog, "run-start|" + Release.Version + "|" + DateTime.UtcNow.ToString("o") + Environment.NewLine);
             long total = 0;
             foreach (Part part in Release.Parts) total += part.Size;
@@ -305,7 +305,7 @@ internal class InstallerForm : Form {
     private void Ui(MethodInvoker step) { try { BeginInvoke(step); } catch (InvalidOperationException) { } }
 
     private static string Amount(long bytes) {
-        if (bytes < 1000000000) { double megabytes = bytes / 1e6; return megabytes.ToString("0") + " MB"; }
+        if (bytes < 1000000000) return (bytes / 1e6).ToString("0") + " MB";
         return (bytes / 1e9).ToString("0.00") + " GB";
     }
 
